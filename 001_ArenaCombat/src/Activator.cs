@@ -228,7 +228,7 @@ public sealed class ArenaCreature : MonoBehaviour
         var character = GetComponent<Character>();
         var ai = GetComponent<MonsterAI>();
         // Only Dvergr are changed; they are not always hostile to players, unlike other enemies.
-        if (!Data.IsEnemy(zdo) || !character || !ai || character.m_faction != Character.Faction.Dvergr) return;
+        if (!Data.IsEnemy(zdo) || !character || !ai || character.m_faction != Character.Faction.Dverger) return;
         ai.m_aggravatable = true;
         ai.SetHuntPlayer(true);
         if (!view.IsOwner()) return;

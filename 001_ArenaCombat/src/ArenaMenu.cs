@@ -500,10 +500,10 @@ internal sealed class ArenaMenu
         {
             // The cost is compared in units, cost × 1,000,000, as a long. A summon stays available
             // only while the encounter is idle and no request is outstanding.
-            summonButton.interactable = row is not null && snapshot is not null && snapshot.Phase == EncounterPhase.Idle && !commandPending && !(snapshot.Units < cost * 1_000_000L);
+            summonButton.interactable = row is not null && snapshot is not null && snapshot.Phase == (int)EncounterPhase.Ready && !commandPending && !(snapshot.Units < cost * 1_000_000L);
             summonButton.transform.Find("Action highlight").gameObject.SetActive(summonButton.interactable);
             summonButton.GetComponentInChildren<UnityEngine.UI.Text>().color = summonButton.interactable ? new Color(1f, 0.94f, 0.78f) : Muted;
-            summonButton.GetComponentInChildren<UnityEngine.UI.Text>().text = commandPending ? "Requesting…" : snapshot?.Phase == EncounterPhase.Spawning ? "Counting down…" : snapshot?.Phase == EncounterPhase.Summoned ? "Encounter active" : "Summon enemy";
+            summonButton.GetComponentInChildren<UnityEngine.UI.Text>().text = commandPending ? "Requesting…" : snapshot?.Phase == (int)EncounterPhase.Countdown ? "Counting down…" : snapshot?.Phase == (int)EncounterPhase.Active ? "Encounter active" : "Summon enemy";
         }
     }
 

@@ -88,7 +88,7 @@ internal sealed class ArenaServer
                 nextScan = Time.unscaledTime + 5f;
                 Scan();
             }
-            // Ticking waits for the first scan so encounters left in Spawning by a previous run
+            // Ticking waits for the first scan so encounters left in Countdown by a previous run
             // are cancelled before any could spawn.
             if (!loaded) return;
             if (Time.unscaledTime >= nextTick)
@@ -130,7 +130,7 @@ internal sealed class ArenaServer
             foreach (ZDO controller in CurrentControllers())
             {
                 var state = Data.Read(controller);
-                if (state.Phase == Core.EncounterPhase.Spawning)
+                if (state.Phase == Core.EncounterPhase.Countdown)
                 {
                     state.Cancel(Settings.Capacity.Value);
                     Data.Write(controller, state);
@@ -304,7 +304,7 @@ internal sealed class ArenaServer
                 return;
             if (!loaded) Scan();
             ZDO controller = controllers.TryGetValue(home, out var id) ? ZDOMan.instance.GetZDO(id) : null;
-            if (controller is null || controller.GetBool("arena.suppress") || controller.GetInt("arena.phase") != (int)Core.EncounterPhase.Live ||
+            if (controller is null || controller.GetBool("arena.suppress") || controller.GetInt("arena.phase") != (int)Core.EncounterPhase.Active ||
                 controller.GetString("arena.encounter") != encounter) return;
             // The victim is marked dead before counting survivors so it is not counted as one
             // itself.
@@ -413,7 +413,7 @@ internal sealed class ArenaServer
                     // Only an idle controller can reserve; TryBegin charges the cost and arms the
                     // countdown deadline in one step, so a failed charge leaves the phase
                     // unchanged.
-                    if (state.Phase != Core.EncounterPhase.Idle) message = "This Arena Coordinator already has an encounter.";
+                    if (state.Phase != Core.EncounterPhase.Ready) message = "This Arena Coordinator already has an encounter.";
                     else if (!state.TryBegin(cost, Data.Now, Settings.Countdown.Value))
                         message = "Not enough reserve tokens.";
                     else
@@ -506,7 +506,7 @@ internal sealed class ArenaServer
         var players = LivingPlayers();
         var occupied = new Dictionary<string, int>(StringComparer.Ordinal);
         // Enemy checks run only on presence ticks; on other ticks the loop is empty and occupied
-        // stays empty, which the Live branch below allows because it also requires checkPresence.
+        // stays empty, which the Active branch below allows because it also requires checkPresence.
         foreach (var id in checkPresence ? creatures.ToArray() : Array.Empty<ZDOID>())
         {
             ZDO enemy = ZDOMan.instance.GetZDO(id);
@@ -514,7 +514,7 @@ internal sealed class ArenaServer
             string home = enemy.GetString("arena.home");
             var owner = controllers.TryGetValue(home, out var ownerId) ? ZDOMan.instance.GetZDO(ownerId) : null;
             bool valid = owner is not null && !owner.GetBool("arena.suppress") &&
-                owner.GetInt("arena.phase") == (int)Core.EncounterPhase.Live &&
+                owner.GetInt("arena.phase") == (int)Core.EncounterPhase.Active &&
                 enemy.GetString("arena.encounter") == owner.GetString("arena.encounter");
             var piece = owner is null ? null : ZDOMan.instance.GetZDO(Data.PieceId(owner));
             // Enemies whose controller is gone, not live, on another encounter, or whose piece is
@@ -548,7 +548,7 @@ internal sealed class ArenaServer
             controller.SetOwner(ZDOMan.GetSessionID());
             var state = Data.Read(controller);
             if (checkPresence) state.Bank.Refill(now, Settings.Capacity.Value, (decimal)Settings.Regeneration.Value);
-            if (state.Phase == Core.EncounterPhase.Spawning)
+            if (state.Phase == Core.EncounterPhase.Countdown)
             {
                 // Remaining seconds round up, e.g. 1200 ms left shows 2, and never go below 0.
                 controller.Set("arena.remaining", (int)Math.Max(0, Math.Ceiling((state.DeadlineMs - now) / 1000.0)));
@@ -586,7 +586,7 @@ internal sealed class ArenaServer
                     }
                 }
             }
-            else if (state.Phase == Core.EncounterPhase.Live && checkPresence)
+            else if (state.Phase == Core.EncounterPhase.Active && checkPresence)
             {
                 string key = controller.GetString("arena.key");
                 if (occupied.ContainsKey(key)) controller.Set("arena.empty", 0L);

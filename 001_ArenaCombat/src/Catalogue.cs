@@ -125,7 +125,7 @@ internal sealed class Catalogue
             // Tier sources are tried in this order: explicit override, Dvergr rule, known table,
             // then lowest spawn biome; the first hit wins.
             if (!overrides.TryGetValue(prefab.name, out int tier) &&
-                !RosterRules.TryDvergrTier(prefab.name, ref tier) &&
+                !RosterRules.TryDvergrTier(prefab.name, out tier) &&
                 !Known.TryGetValue(prefab.name, out tier) && !spawnTier.TryGetValue(prefab.name, out tier))
             {
                 // Unclassified DeepNorth members take the top tier; any other unknown is reported and skipped.

@@ -8,6 +8,9 @@ using UnityEngine;
 
 namespace ArenaCombat;
 
+/// <summary>Request query types read by ArenaServer.Request: a status poll with the piece, a summon, a settings-only query.</summary>
+internal enum MenuAction { Open = 0, Summon = 1, Settings = 2 }
+
 internal sealed class MenuRow
 {
     internal string Prefab = "", Name = ""; internal int Tier; internal bool Aquatic;
