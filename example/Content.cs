@@ -58,6 +58,9 @@ internal static class Content
         troll.GetComponent<Character>().m_ragdoll = ragdoll;
         Creature("Serpent", "Serpent", 800, Faction.SeaMonsters, Drop(Trophy("Serpent"), 1, 1));
         Creature("Draugr", "Draugr", 100, Faction.Undead, Drop(Trophy("Draugr"), 1, 1));
+        // One whose death spawns creatures.
+        var blob = Creature("Blob", "Blob", 50, Faction.Undead, Drop(resin, 1, 1));
+        Creature("BlobElite", "Oozer", 150, Faction.Undead, Drop(blob, 2, 2));
         Creature("Wolf", "Wolf", 80, Faction.MountainMonsters, Drop(Trophy("Wolf"), 1, 1));
         Creature("Dverger", "Dvergr rogue", 200, Faction.Dverger, Drop(coins, 10, 20));
         Creature("Eikthyr", "Eikthyr", 500, Faction.Boss, Drop(Trophy("Eikthyr"), 1, 1)).GetComponent<Character>().m_boss = true;
