@@ -400,7 +400,7 @@ public sealed class JobTests
         Assert.Contains("Deer / Meadows", w.Screen);
         w.Run("key defeated_fader", "wait 1.1");
         string screen = w.Menu;
-        foreach (string row in new[] { "Iceling / Deep North", "Dvergr rogue / Mistlands", "Draugr / Swamp", "Greydwarf / Black Forest", "Boar / Meadows", "10 opponents" })
+        foreach (string row in new[] { "Iceling / Deep North", "Dvergr rogue / Mistlands", "Draugr / Swamp", "Greydwarf / Black Forest", "Boar / Meadows", "12 opponents" })
             Assert.Contains(row, screen);
         foreach (string absent in new[] { "Neck", "Eikthyr", "Training dummy" })
             Assert.DoesNotContain(absent, screen);
