@@ -52,7 +52,6 @@ public sealed class ArenaHost
         world.AddComponent<ZNet>();
         world.AddComponent<ZNetScene>();
         world.AddComponent<ZoneSystem>();
-        world.AddComponent<Game>();
         var container = new GameObject("Prefabs");
         container.SetActive(false);
         var prefabs = Content.Build(container.transform);
@@ -154,8 +153,6 @@ public sealed class ArenaHost
         if (Plugin) Object.DestroyImmediate(Plugin.gameObject);
         EngineHost.Reset();
     }
-
-    public T Nearest<T>() where T : Component => Nearest<T>(null);
 
     public string Screen()
     {
@@ -259,7 +256,7 @@ public sealed class ArenaHost
             "coordinator" => Nearest<WearNTear>(w => w.GetComponent<ArenaCombat.Activator>()),
             "wall" => Nearest<WearNTear>(w => !w.GetComponent<ArenaCombat.Activator>()),
             "tree" => Nearest<TreeBase>(),
-            "rock" => (DamageableProp)Nearest<MineRock5>() ?? Nearest<MineRock>(),
+            "rock" => Nearest<MineRock5>(),
             _ => null
         };
         if (!prop) { Print(target is "coordinator" or "wall" or "tree" or "rock" ? $"There is no {target} near." : Usage); return; }
@@ -339,7 +336,7 @@ public sealed class ArenaHost
         Nearest<Character>(c => !(c is Player) && (filter == null || filter(c)));
 
     // The nearest live one to the player (not the player itself, not a dead creature).
-    private T Nearest<T>(Func<T, bool> filter) where T : Component
+    public T Nearest<T>(Func<T, bool> filter = null) where T : Component
     {
         Vector3 from = Player ? Player.transform.position : Vector3.zero;
         return Live<T>().Where(c => (!Player || c.gameObject != Player.gameObject) && !(c is Character ch && ch.IsDead()) && (filter == null || filter(c)))
@@ -396,6 +393,9 @@ public sealed class ArenaHost
             {
                 var text = go.GetComponent<Text>();
                 if (text && text.isActiveAndEnabled && text.text != "") s.AppendLine("  " + Plain(text.text));
+                var picture = go.GetComponent<MaskableGraphic>();
+                if (picture && picture.isActiveAndEnabled && !(picture is Image) && !(picture is Text))
+                    s.AppendLine($"  (silhouette: {picture.Rebuild().currentIndexCount / 3} triangles)");
                 DescribeUI(child, s);
             }
         }
@@ -407,7 +407,7 @@ public sealed class ArenaHost
     private static string Label(Button button) => string.Join(" / ", Texts(button.gameObject));
 
     private static string Kind(DamageableProp prop) => prop.GetComponent<ArenaCombat.Activator>() ? "coordinator" :
-        prop is TreeBase or TreeLog ? "tree" : prop is MineRock or MineRock5 ? "rock" : prop is WearNTear ? "building" : "prop";
+        prop is TreeBase ? "tree" : prop is MineRock5 ? "rock" : "building";
 
     private static string Name(Component c)
     {

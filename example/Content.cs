@@ -34,7 +34,9 @@ internal static class Content
         dummy.AddComponent<Rigidbody>();
         dummy.AddComponent<Collider>();
         dummy.AddComponent<Animator>();
-        Child(dummy, "model").AddComponent<MeshRenderer>();
+        var model = new GameObject("model");
+        model.transform.SetParent(dummy.transform, false);
+        model.AddComponent<MeshRenderer>();
 
         var player = Networked("Player", false);
         Setup(player.AddComponent<Player>(), "Player", 100, Faction.Players);
@@ -110,13 +112,6 @@ internal static class Content
         return go;
     }
 
-    private static GameObject Child(GameObject parent, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
     private static void Setup(Character character, string name, float health, Faction faction)
     {
         character.m_name = name;
@@ -134,8 +129,8 @@ internal static class Content
         return go;
     }
 
-    private static CharacterDrop.Drop Drop(GameObject item, int min, int max, float chance = 1f) =>
-        new() { m_prefab = item, m_amountMin = min, m_amountMax = max, m_chance = chance };
+    private static CharacterDrop.Drop Drop(GameObject item, int min, int max) =>
+        new() { m_prefab = item, m_amountMin = min, m_amountMax = max };
 
     private static GameObject Item(string name, ItemType type, int maxStack, Sprite icon = null)
     {

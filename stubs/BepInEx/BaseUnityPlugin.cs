@@ -12,18 +12,16 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID; this.Name = Name; this.Version = Version;
+            this.GUID = GUID; this.Name = Name;
         }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public static class Paths
@@ -38,9 +36,8 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            string guid = info?.GUID ?? GetType().FullName;
-            Logger = new ManualLogSource(info?.Name ?? guid);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"));
+            Logger = new ManualLogSource(info.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
         public ConfigFile Config { get; }

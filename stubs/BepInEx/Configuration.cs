@@ -36,15 +36,12 @@ namespace BepInEx.Configuration
         // Takes the saved value when it parses, keeps it in range, then writes every bound entry.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            foreach (ConfigEntryBase old in entries)
-                if (old.Section == section && old.Key == key && old is ConfigEntry<T> same) return same;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (saved.TryGetValue((section, key), out string text))
             {
                 try { entry.SetQuietly((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
                 catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException) { }
             }
-            entries.RemoveAll(e => e.Section == section && e.Key == key);
             entries.Add(entry);
             Save();
             return entry;
@@ -116,7 +113,7 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues;
+            Description = description; AcceptableValues = acceptableValues;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
@@ -130,22 +127,18 @@ namespace BepInEx.Configuration
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue)
-        {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must not be above maxValue");
-            MinValue = minValue; MaxValue = maxValue;
-        }
-        public T MinValue { get; }
-        public T MaxValue { get; }
+        private readonly T min, max;
+
+        public AcceptableValueRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            if (min.CompareTo(value) > 0) return min;
+            if (max.CompareTo(value) < 0) return max;
             return value;
         }
 
         public override string ToDescriptionString() =>
-            $"# Acceptable value range: From {ConfigFile.Format(MinValue)} to {ConfigFile.Format(MaxValue)}";
+            $"# Acceptable value range: From {ConfigFile.Format(min)} to {ConfigFile.Format(max)}";
     }
 }

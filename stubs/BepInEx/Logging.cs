@@ -5,14 +5,13 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        private readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
-        private void Write(string level, object data) => Console.Out.WriteLine($"[{level,-7}: {SourceName}] {data}");
+        private void Write(string level, object data) => Console.Out.WriteLine($"[{level,-7}: {sourceName}] {data}");
     }
 }

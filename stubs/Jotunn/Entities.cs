@@ -29,7 +29,6 @@ namespace Jotunn.Configs
     {
         public string Item;
         public int Amount;
-        public bool Recover;
     }
 
     public class PieceConfig
@@ -38,6 +37,6 @@ namespace Jotunn.Configs
         public List<RequirementConfig> Requirements { get; } = new();
 
         public void AddRequirement(string item, int amount, bool recover) =>
-            Requirements.Add(new RequirementConfig { Item = item, Amount = amount, Recover = recover });
+            Requirements.Add(new RequirementConfig { Item = item, Amount = amount });
     }
 }

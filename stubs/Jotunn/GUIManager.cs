@@ -18,11 +18,10 @@ namespace Jotunn.Managers
         public static bool InputBlocked { get; private set; }
         public static void BlockInput(bool block) => InputBlocked = block;
 
-        private Font averiaSerif, averiaSerifBold;
         private readonly Dictionary<string, Sprite> sprites = new();
 
-        public Font AveriaSerif => averiaSerif ? averiaSerif : averiaSerif = new Font("AveriaSerif");
-        public Font AveriaSerifBold => averiaSerifBold ? averiaSerifBold : averiaSerifBold = new Font("AveriaSerifBold");
+        public Font AveriaSerif { get; } = new("AveriaSerif");
+        public Font AveriaSerifBold { get; } = new("AveriaSerifBold");
         public Color ValheimBeige => new(0.93f, 0.85f, 0.69f, 1f);
 
         // A blank sprite per name.
@@ -65,18 +64,13 @@ namespace Jotunn.Managers
             return button;
         }
 
+        // The placeholder and typed-text children are not drawn by the stand-in engine, so they are left out.
         public GameObject CreateInputField(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position,
             InputField.ContentType contentType, string placeholderText, int fontSize, float width, float height)
         {
             GameObject field = Make("InputField", parent, anchorMin, anchorMax, position, width, height, typeof(Image), typeof(InputField));
             InputField input = field.GetComponent<InputField>();
             input.targetGraphic = field.GetComponent<Image>();
-            Text placeholder = Fill("Placeholder", field.transform, typeof(Text)).GetComponent<Text>();
-            Label(placeholder, placeholderText, AveriaSerif, fontSize, Color.gray);
-            Text typed = Fill("Text", field.transform, typeof(Text)).GetComponent<Text>();
-            Label(typed, "", AveriaSerif, fontSize, Color.white);
-            input.placeholder = placeholder;
-            input.textComponent = typed;
             input.contentType = contentType;
             return field;
         }

@@ -3,19 +3,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
-    }
+    public enum KeyCode { Escape = 27 }
 
-    public enum RigidbodyConstraints { None = 0, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+    public enum RigidbodyConstraints { FreezeAll = 126 }
 
     public sealed class Rigidbody : Component
     {
         public bool isKinematic;
-        public bool useGravity = true;
+        public bool useGravity;
         public RigidbodyConstraints constraints;
     }
 
@@ -34,11 +29,7 @@ namespace UnityEngine
             return x < y ? (x, y) : (y, x);
         }
 
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
-        {
-            if (a == null || b == null) return;
-            if (ignore) ignored.Add(Key(a, b)); else ignored.Remove(Key(a, b));
-        }
+        public static void IgnoreCollision(Collider a, Collider b) => ignored.Add(Key(a, b));
 
         public static bool GetIgnoreCollision(Collider a, Collider b) => a != null && b != null && ignored.Contains(Key(a, b));
     }
@@ -48,7 +39,6 @@ namespace UnityEngine
         static readonly string[] names = { "Default", "", "", "", "", "UI", "", "", "", "character", "piece", "terrain" };
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : System.Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
     }
 
     public class Material : Object { }
@@ -58,8 +48,7 @@ namespace UnityEngine
     public class Font : Object
     {
         public Material material = new Material();
-        public Font() { }
-        public Font(string name) { this.name = name; material.name = name; }
+        public Font(string name) => this.name = name;
     }
 
     public class Renderer : Component
@@ -77,7 +66,7 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        public bool applyRootMotion = true;
+        public bool applyRootMotion;
     }
 
     public sealed class Light : Behaviour { }
@@ -95,10 +84,10 @@ namespace UnityEngine
         }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextAlignment { Center }
+    public enum HorizontalWrapMode { Wrap }
+    public enum VerticalWrapMode { Truncate }
 
     public sealed class TextMesh : Component
     {
@@ -106,8 +95,8 @@ namespace UnityEngine
         public TextAnchor anchor;
         public TextAlignment alignment;
         public int fontSize;
-        public float characterSize = 1f;
-        public Color color = Color.white;
+        public float characterSize;
+        public Color color;
         public Font font;
     }
 }

@@ -29,34 +29,32 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !IsNull(o);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation);
-
-        static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
+        public static GameObject Instantiate(GameObject original, Transform parent)
         {
-            if (original == null) throw new ArgumentException("The object to instantiate is null.");
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                var copy = (Object)original.MemberwiseClone();
-                copy.Register();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            GameObject copy = Copy(original);
+            copy.transform.SetParent(parent, false);
+            GameObject.Wake(copy);
+            return copy;
+        }
+
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+        {
+            GameObject copy = Copy(original);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            GameObject.Wake(copy);
+            return copy;
+        }
+
+        static GameObject Copy(GameObject source)
+        {
+            if (source == null) throw new ArgumentException("The object to instantiate is null.");
             var map = new Dictionary<Object, Object>();
             GameObject root = source.CopyTree(map);
             foreach (var pair in map)
                 if (pair.Value is Component c) Remap(c, map);
             root.name = source.name + "(Clone)";
-            if (parent != null) root.transform.SetParent(parent, false);
-            else { root.transform.position = source.transform.position; root.transform.rotation = source.transform.rotation; }
-            if (position.HasValue) root.transform.position = position.Value;
-            if (rotation.HasValue) root.transform.rotation = rotation.Value;
-            GameObject.Wake(root);
-            return map[original];
+            return root;
         }
 
         static readonly Dictionary<Type, List<FieldInfo>> fieldCache = new Dictionary<Type, List<FieldInfo>>();
@@ -78,7 +76,6 @@ namespace UnityEngine
             {
                 object v = f.GetValue(copy);
                 if (v is Object o) { if (map.TryGetValue(o, out var mapped)) f.SetValue(copy, mapped); }
-                else if (v is Events.UnityEventBase) f.SetValue(copy, Activator.CreateInstance(v.GetType()));
                 else if (v is IList list && Is(v, typeof(List<>)))
                 {
                     var fresh = (IList)Activator.CreateInstance(v.GetType());
@@ -99,19 +96,17 @@ namespace UnityEngine
         static object Map(object item, Dictionary<Object, Object> map) =>
             item is Object o && map.TryGetValue(o, out var m) ? m : item;
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
+        // Takes effect at the end of the frame.
+        public static void Destroy(Object obj)
         {
-            if (obj == null) return;
-            EngineHost.pendingDestroys.Add((obj, Time.time + t));
+            if (obj != null) EngineHost.pendingDestroys.Add(obj);
         }
 
         public static void DestroyImmediate(Object obj)
         {
             if (obj == null) return;
             if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component c) c.DestroyComponent();
-            else obj.MarkDestroyed();
+            else ((Component)obj).DestroyComponent();
         }
 
         internal void MarkDestroyed() { destroyed = true; live.Remove(id); }
@@ -129,7 +124,6 @@ namespace UnityEngine
         bool destroying;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -138,7 +132,7 @@ namespace UnityEngine
             tf = rect ? new RectTransform() : new Transform();
             Attach(tf);
             foreach (var t in components)
-                if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
+                if (!typeof(Transform).IsAssignableFrom(t)) Add(t);
         }
 
         GameObject(bool bare) { }
@@ -155,47 +149,26 @@ namespace UnityEngine
             if (c is MonoBehaviour mb) EngineHost.behaviours.Add(mb);
         }
 
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type type)
+        public T AddComponent<T>() where T : Component => (T)Add(typeof(T));
+
+        Component Add(Type type)
         {
-            bool needsRect = typeof(RectTransform) == type || typeof(UI.UIBehaviour).IsAssignableFrom(type) || type == typeof(Canvas);
-            if (needsRect && !(tf is RectTransform)) UseRectTransform();
-            if (typeof(Transform).IsAssignableFrom(type)) return tf;
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
-            if (c is TextMesh && GetComponent<MeshRenderer>() == null) AddComponent(typeof(MeshRenderer));
+            if (c is TextMesh && GetComponent<MeshRenderer>() == null) Add(typeof(MeshRenderer));
             Wake(this);
             return c;
         }
 
-        // As the engine does, a UI component turns the object's Transform into a RectTransform.
-        void UseRectTransform()
-        {
-            var old = tf;
-            var rt = new RectTransform { localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
-            rt.go = this;
-            rt.parent_ = old.parent_;
-            rt.children = old.children;
-            foreach (var c in rt.children) c.parent_ = rt;
-            if (old.parent_ != null) old.parent_.children[old.parent_.children.IndexOf(old)] = rt;
-            components[components.IndexOf(old)] = rt;
-            tf = rt;
-            old.MarkDestroyed();
-        }
-
         public T GetComponent<T>() { foreach (var c in components) if (c is T t) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c)) return c; return null; }
-        public T[] GetComponents<T>() { var r = new List<T>(); foreach (var c in components) if (c is T t) r.Add(t); return r.ToArray(); }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             var r = new List<T>();
             Collect(r, includeInactive, true);
             return r.Count > 0 ? r[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var r = new List<T>();
             Collect(r, includeInactive, false);
@@ -212,11 +185,10 @@ namespace UnityEngine
             return false;
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (var t = tf; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
+                if (t.gameObject.activeInHierarchy)
                     foreach (var c in t.gameObject.components) if (c is T found) return found;
             return default;
         }
@@ -225,15 +197,10 @@ namespace UnityEngine
         {
             if (value == selfActive) return;
             selfActive = value;
-            HierarchyChanged();
+            Wake(this);
         }
 
-        internal void HierarchyChanged()
-        {
-            if (activeInHierarchy) Wake(this); else Refresh(this);
-        }
-
-        // Runs Awake (then OnEnable) once for every component of every object active in the hierarchy.
+        // Runs Awake once for every component of every object active in the hierarchy.
         internal static void Wake(GameObject go)
         {
             if (go.destroyed || !go.activeInHierarchy) return;
@@ -243,17 +210,9 @@ namespace UnityEngine
                 if (c.awoken || c.destroyed) continue;
                 c.awoken = true;
                 if (c is MonoBehaviour mb) Lifecycle.Call(mb, "Awake");
-                if (c is Behaviour b) b.RefreshEnabled();
                 if (!go.activeInHierarchy) return;
             }
-            foreach (var c in go.components.ToArray()) if (c is Behaviour b) b.RefreshEnabled();
             foreach (var child in go.tf.children.ToArray()) Wake(child.gameObject);
-        }
-
-        static void Refresh(GameObject go)
-        {
-            foreach (var c in go.components.ToArray()) if (c is Behaviour b) b.RefreshEnabled();
-            foreach (var child in go.tf.children.ToArray()) Refresh(child.gameObject);
         }
 
         internal GameObject CopyTree(Dictionary<Object, Object> map)
@@ -298,14 +257,9 @@ namespace UnityEngine
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
-        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
 
         internal virtual Component CloneComponent()
         {
@@ -319,7 +273,6 @@ namespace UnityEngine
         internal virtual void DestroyComponent()
         {
             if (destroyed || this is Transform) return;
-            if (this is Behaviour b) b.SetRunning(false);
             if (awoken && this is MonoBehaviour mb) Lifecycle.Call(mb, "OnDestroy");
             go?.components.Remove(this);
             MarkDestroyed();
@@ -328,22 +281,8 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool on = true;
-        internal bool running;
-
-        public bool enabled { get => on; set { if (on == value) return; on = value; RefreshEnabled(); } }
-        public bool isActiveAndEnabled => on && !destroyed && go != null && go.activeInHierarchy;
-
-        internal override Component CloneComponent() { var c = (Behaviour)base.CloneComponent(); c.running = false; return c; }
-
-        internal void RefreshEnabled() { if (awoken) SetRunning(isActiveAndEnabled); }
-
-        internal void SetRunning(bool value)
-        {
-            if (running == value) return;
-            running = value;
-            if (this is MonoBehaviour mb) Lifecycle.Call(mb, value ? "OnEnable" : "OnDisable");
-        }
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && !destroyed && go != null && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -364,19 +303,14 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => timers.Add(new InvokeTimer { method = methodName, due = Time.time + time, rate = -1f });
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             timers.Add(new InvokeTimer { method = methodName, due = Time.time + time, rate = repeatRate });
-        public void CancelInvoke() => timers.Clear();
         public void CancelInvoke(string methodName) => timers.RemoveAll(t => t.method == methodName);
-        public bool IsInvoking() => timers.Count > 0;
-        public bool IsInvoking(string methodName) => timers.Exists(t => t.method == methodName);
 
-        public Coroutine StartCoroutine(IEnumerator routine)
+        public void StartCoroutine(IEnumerator routine)
         {
             var co = new Coroutine(routine);
             routines.Add(co);
-            co.Step(this);
-            return co;
+            co.Step();
         }
-        public void StopAllCoroutines() { foreach (var r in routines) r.done = true; routines.Clear(); }
 
         internal void RunTimers()
         {
@@ -391,7 +325,7 @@ namespace UnityEngine
             foreach (var co in routines.ToArray())
             {
                 if (destroyed || !go.activeInHierarchy) return;
-                if (!co.done) co.Step(this);
+                if (!co.done) co.Step();
             }
             routines.RemoveAll(r => r.done);
         }
@@ -399,37 +333,31 @@ namespace UnityEngine
 
     internal sealed class InvokeTimer { public string method; public float due; public float rate; }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class Coroutine : YieldInstruction
+    // A running coroutine: one step a frame, paused by WaitForSeconds.
+    internal sealed class Coroutine
     {
         readonly IEnumerator routine;
         internal bool done;
         int frame = -1;
         float until;
-        Coroutine waitFor;
 
         internal Coroutine(IEnumerator routine) => this.routine = routine;
 
-        internal void Step(MonoBehaviour owner)
+        internal void Step()
         {
-            if (Time.frameCount <= frame || Time.time < until || (waitFor != null && !waitFor.done)) return;
-            waitFor = null;
+            if (Time.frameCount <= frame || Time.time < until) return;
             bool more;
             try { more = routine.MoveNext(); }
             catch (Exception e) { Debug.LogException(e); more = false; }
             if (!more) { done = true; return; }
             frame = Time.frameCount;
-            object y = routine.Current;
-            if (y is WaitForSeconds w) until = Time.time + w.seconds;
-            else if (y is Coroutine c) waitFor = c;
-            else if (y is IEnumerator inner) waitFor = owner.StartCoroutine(inner);
+            if (routine.Current is WaitForSeconds w) until = Time.time + w.seconds;
         }
     }
 
@@ -438,7 +366,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
 
-        internal static MethodInfo Find(Type type, string name)
+        static MethodInfo Find(Type type, string name)
         {
             if (cache.TryGetValue((type, name), out var m)) return m;
             for (var t = type; t != null && m == null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -451,11 +379,7 @@ namespace UnityEngine
         {
             var m = Find(target.GetType(), name);
             if (m == null) return;
-            try
-            {
-                object r = m.Invoke(target, null);
-                if (r is IEnumerator routine && (name == "Start" || m.ReturnType == typeof(IEnumerator))) target.StartCoroutine(routine);
-            }
+            try { m.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
     }
@@ -463,7 +387,7 @@ namespace UnityEngine
     public static class EngineHost
     {
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
-        internal static readonly List<(Object obj, float at)> pendingDestroys = new List<(Object, float)>();
+        internal static readonly List<Object> pendingDestroys = new List<Object>();
         internal static readonly HashSet<KeyCode> keysNext = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
 
@@ -476,7 +400,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.unscaledTime += deltaTime;
             Time.frameCount++;
             keysDown.Clear();
             keysDown.UnionWith(keysNext);
@@ -492,12 +415,11 @@ namespace UnityEngine
             foreach (var b in all)
                 if (b.started && b.isActiveAndEnabled) Lifecycle.Call(b, "LateUpdate");
 
-            for (int guard = 0; guard < 100; guard++)
+            for (int guard = 0; guard < 100 && pendingDestroys.Count > 0; guard++)
             {
-                var due = pendingDestroys.FindAll(p => p.at <= Time.time);
-                if (due.Count == 0) break;
-                pendingDestroys.RemoveAll(p => p.at <= Time.time);
-                foreach (var p in due) Object.DestroyImmediate(p.obj);
+                var due = pendingDestroys.ToArray();
+                pendingDestroys.Clear();
+                foreach (var o in due) Object.DestroyImmediate(o);
             }
             behaviours.RemoveAll(b => b.destroyed);
             keysDown.Clear();
@@ -505,7 +427,6 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            pendingDestroys.Clear();
             foreach (var o in new List<Object>(Object.live.Values))
                 if (o is GameObject go) Object.DestroyImmediate(go);
             behaviours.Clear();
@@ -514,7 +435,7 @@ namespace UnityEngine
             keysDown.Clear();
             Exceptions.Clear();
             Physics.ignored.Clear();
-            Time.time = Time.unscaledTime = Time.deltaTime = 0f;
+            Time.time = Time.deltaTime = 0f;
             Time.frameCount = 0;
         }
     }
@@ -522,9 +443,8 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float unscaledTime { get; internal set; }
+        public static float unscaledTime => time;
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
@@ -535,8 +455,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e)
         {
             EngineHost.Exceptions.Add(e);

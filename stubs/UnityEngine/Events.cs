@@ -1,34 +1,20 @@
 // Stand-in for the engine: the event types with runtime listeners (no arguments, one argument).
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-
-    public abstract class UnityEventBase
+    public class UnityEvent
     {
-        public abstract int GetListenerCount();
-        public abstract void RemoveAllListeners();
-    }
-
-    public class UnityEvent : UnityEventBase
-    {
-        readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public override void RemoveAllListeners() => listeners.Clear();
-        public override int GetListenerCount() => listeners.Count;
+        readonly List<Action> listeners = new List<Action>();
+        public void AddListener(Action call) => listeners.Add(call);
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
+    public class UnityEvent<T0>
     {
-        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public override void RemoveAllListeners() => listeners.Clear();
-        public override int GetListenerCount() => listeners.Count;
+        readonly List<Action<T0>> listeners = new List<Action<T0>>();
+        public void AddListener(Action<T0> call) => listeners.Add(call);
         public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
     }
 }

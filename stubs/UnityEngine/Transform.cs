@@ -10,7 +10,6 @@ namespace UnityEngine
         [EngineState] internal List<Transform> children = new List<Transform>();
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
 
         internal override Component CloneComponent()
         {
@@ -21,8 +20,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get => parent_; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -36,7 +33,7 @@ namespace UnityEngine
             parent_ = p;
             p?.children.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; }
-            gameObject.HierarchyChanged();
+            GameObject.Wake(gameObject);
         }
 
         internal void Detach()
@@ -45,14 +42,12 @@ namespace UnityEngine
             parent_ = null;
         }
 
-        public void SetSiblingIndex(int index)
+        public void SetAsFirstSibling()
         {
             if (parent_ == null) return;
-            var list = parent_.children;
-            list.Remove(this);
-            list.Insert(Mathf.Clamp(index, 0, list.Count), this);
+            parent_.children.Remove(this);
+            parent_.children.Insert(0, this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public Transform Find(string path)
         {
@@ -69,8 +64,8 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => parent_ == null ? localPosition : parent_.TransformPoint(localPosition);
-            set => localPosition = parent_ == null ? value : parent_.InverseTransformPoint(value);
+            get => parent_ == null ? localPosition : parent_.position + parent_.rotation * localPosition;
+            set => localPosition = parent_ == null ? value : Quaternion.Inverse(parent_.rotation) * (value - parent_.position);
         }
 
         public Quaternion rotation
@@ -78,23 +73,6 @@ namespace UnityEngine
             get => parent_ == null ? localRotation : parent_.rotation * localRotation;
             set => localRotation = parent_ == null ? value : Quaternion.Inverse(parent_.rotation) * value;
         }
-
-        public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 TransformPoint(Vector3 p)
-        {
-            var local = localPosition + localRotation * Vector3.Scale(localScale, p);
-            return parent_ == null ? local : parent_.TransformPoint(local);
-        }
-
-        public Vector3 InverseTransformPoint(Vector3 p)
-        {
-            var local = parent_ == null ? p : parent_.InverseTransformPoint(p);
-            var v = Quaternion.Inverse(localRotation) * (local - localPosition);
-            return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
-        }
-
-        static float Div(float a, float b) => b == 0f ? 0f : a / b;
     }
 
     public sealed class RectTransform : Transform

@@ -5,10 +5,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public sealed class Canvas : Behaviour
-    {
-        public int sortingOrder;
-    }
+    public sealed class Canvas : Behaviour { }
 }
 
 namespace UnityEngine.UI
@@ -22,61 +19,33 @@ namespace UnityEngine.UI
     public sealed class VertexHelper
     {
         readonly List<Vector3> positions = new List<Vector3>();
-        readonly List<Color> colors = new List<Color>();
-        readonly List<Vector2> uvs = new List<Vector2>();
         readonly List<int> indices = new List<int>();
 
-        public IReadOnlyList<Vector3> Positions => positions;
-        public IReadOnlyList<Color> Colors => colors;
-        public IReadOnlyList<Vector2> Uvs => uvs;
-        public IReadOnlyList<int> Indices => indices;
         public int currentVertCount => positions.Count;
         public int currentIndexCount => indices.Count;
 
-        public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
+        public void Clear() { positions.Clear(); indices.Clear(); }
 
-        public void AddVert(Vector3 position, Color color, Vector2 uv0)
-        {
-            positions.Add(position);
-            colors.Add(color);
-            uvs.Add(uv0);
-        }
+        public void AddVert(Vector3 position, Color color, Vector2 uv0) => positions.Add(position);
 
-        public void AddTriangle(int idx0, int idx1, int idx2)
-        {
-            foreach (int i in new[] { idx0, idx1, idx2 })
-                if (i < 0 || i >= positions.Count) throw new ArgumentOutOfRangeException(nameof(idx0), "Triangle index " + i + " has no vertex.");
-            indices.Add(idx0);
-            indices.Add(idx1);
-            indices.Add(idx2);
-        }
+        public void AddTriangle(int idx0, int idx1, int idx2) => indices.AddRange(new[] { idx0, idx1, idx2 });
     }
 
     public abstract class Graphic : UIBehaviour
     {
-        public Color color = Color.white;
-        public bool raycastTarget = true;
+        public Color color;
+        public bool raycastTarget;
 
-        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
+        public Rect GetPixelAdjustedRect() => rectTransform.rect;
 
-        // Fills the mesh this graphic draws; the default is one quad over its rect.
-        protected virtual void OnPopulateMesh(VertexHelper vh)
-        {
-            vh.Clear();
-            var r = GetPixelAdjustedRect();
-            vh.AddVert(new Vector3(r.xMin, r.yMin), color, new Vector2(0f, 0f));
-            vh.AddVert(new Vector3(r.xMin, r.yMax), color, new Vector2(0f, 1f));
-            vh.AddVert(new Vector3(r.xMax, r.yMax), color, new Vector2(1f, 1f));
-            vh.AddVert(new Vector3(r.xMax, r.yMin), color, new Vector2(1f, 0f));
-            vh.AddTriangle(0, 1, 2);
-            vh.AddTriangle(2, 3, 0);
-        }
+        // Fills the mesh this graphic draws; Rebuild runs it for whoever draws (here the host's screen).
+        protected virtual void OnPopulateMesh(VertexHelper vh) { }
 
         public VertexHelper Rebuild()
         {
-            var vh = new VertexHelper();
-            OnPopulateMesh(vh);
-            return vh;
+            var mesh = new VertexHelper();
+            OnPopulateMesh(mesh);
+            return mesh;
         }
     }
 
@@ -84,7 +53,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Sliced }
         public Sprite sprite;
         public Type type;
         public bool preserveAspect;
@@ -94,41 +63,30 @@ namespace UnityEngine.UI
     {
         public string text = "";
         public Font font;
-        public int fontSize = 14;
+        public int fontSize;
         public TextAnchor alignment;
         public bool resizeTextForBestFit;
-        public int resizeTextMinSize = 10;
-        public int resizeTextMaxSize = 40;
+        public int resizeTextMinSize;
+        public int resizeTextMaxSize;
         public HorizontalWrapMode horizontalOverflow;
         public VerticalWrapMode verticalOverflow;
     }
 
     public sealed class Mask : UIBehaviour
     {
-        public bool showMaskGraphic = true;
+        public bool showMaskGraphic;
     }
 
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white,
-            highlightedColor = new Color(0.96f, 0.96f, 0.96f),
-            pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
-        };
+        public float fadeDuration;
     }
 
     public class Selectable : UIBehaviour
     {
         public bool interactable = true;
-        public ColorBlock colors = ColorBlock.defaultColorBlock;
+        public ColorBlock colors;
         public Graphic targetGraphic;
 
         public bool IsInteractable() => interactable && isActiveAndEnabled;
@@ -136,28 +94,22 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick = new ButtonClickedEvent();
+        public UnityEvent onClick = new UnityEvent();
 
         // What a click does: nothing unless the button can be pressed.
-        public bool Press()
+        public void Press()
         {
-            if (!IsInteractable()) return false;
-            onClick.Invoke();
-            return true;
+            if (IsInteractable()) onClick.Invoke();
         }
     }
 
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, IntegerNumber, DecimalNumber, Alphanumeric, Name, Password }
-        public class OnChangeEvent : UnityEvent<string> { }
+        public enum ContentType { Standard }
 
         string value = "";
         public ContentType contentType;
-        public Graphic placeholder;
-        public Text textComponent;
-        public OnChangeEvent onValueChanged = new OnChangeEvent();
+        public UnityEvent<string> onValueChanged = new UnityEvent<string>();
 
         public string text
         {
@@ -167,8 +119,6 @@ namespace UnityEngine.UI
                 string v = value ?? "";
                 if (v == this.value) return;
                 this.value = v;
-                if (textComponent != null) textComponent.text = v;
-                if (placeholder != null) placeholder.enabled = v.Length == 0;
                 onValueChanged.Invoke(v);
             }
         }
@@ -179,23 +129,20 @@ namespace UnityEngine.UI
         public class OptionData
         {
             public string text;
-            public Sprite image;
-            public OptionData() { }
             public OptionData(string text) => this.text = text;
         }
-        public class DropdownEvent : UnityEvent<int> { }
 
         int current;
         public List<OptionData> options = new List<OptionData>();
         public Text captionText;
-        public DropdownEvent onValueChanged = new DropdownEvent();
+        public UnityEvent<int> onValueChanged = new UnityEvent<int>();
 
         public int value
         {
             get => current;
             set
             {
-                int v = Mathf.Clamp(value, 0, Math.Max(0, options.Count - 1));
+                int v = Clamp(value);
                 if (v == current) return;
                 current = v;
                 RefreshShownValue();
@@ -205,11 +152,13 @@ namespace UnityEngine.UI
 
         public void SetValueWithoutNotify(int v)
         {
-            current = Mathf.Clamp(v, 0, Math.Max(0, options.Count - 1));
+            current = Clamp(v);
             RefreshShownValue();
         }
 
-        public void RefreshShownValue()
+        int Clamp(int v) => Math.Clamp(v, 0, Math.Max(0, options.Count - 1));
+
+        void RefreshShownValue()
         {
             if (captionText != null) captionText.text = current < options.Count ? options[current].text : "";
         }
@@ -230,42 +179,27 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop }
         public RectTransform handleRect;
         public Direction direction;
-        public float value;
     }
 
+    // The stand-in does not scroll: its settings are only kept.
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Clamped }
+        public enum ScrollbarVisibility { Permanent }
 
         public RectTransform content;
         public RectTransform viewport;
-        public bool horizontal = true;
-        public bool vertical = true;
-        public MovementType movementType = MovementType.Elastic;
-        public float scrollSensitivity = 1f;
+        public bool horizontal;
+        public bool vertical;
+        public MovementType movementType;
+        public float scrollSensitivity;
         public Scrollbar verticalScrollbar;
         public ScrollbarVisibility verticalScrollbarVisibility;
-        public Vector2 velocity;
+        public float verticalNormalizedPosition;
 
-        public void StopMovement() => velocity = Vector2.zero;
-
-        // Content beyond the viewport height; 1 shows its top, 0 its bottom.
-        float Hidden => content == null ? 0f : content.rect.height - (viewport != null ? viewport.rect.height : rectTransform.rect.height);
-
-        public float verticalNormalizedPosition
-        {
-            get => Hidden <= 0f ? 1f : Mathf.Clamp01(1f - content.anchoredPosition.y / Hidden);
-            set
-            {
-                if (content == null) return;
-                float v = Mathf.Clamp01(value);
-                content.anchoredPosition = new Vector2(content.anchoredPosition.x, (1f - v) * Math.Max(Hidden, 0f));
-                if (verticalScrollbar != null) verticalScrollbar.value = v;
-            }
-        }
+        public void StopMovement() { }
     }
 }

@@ -5,13 +5,8 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public static readonly List<Piece> s_allPieces = new List<Piece>();
-
     public string m_name = "";
     public string m_description = "";
-
-    protected virtual void Awake() => s_allPieces.Add(this);
-    protected virtual void OnDestroy() => s_allPieces.Remove(this);
 }
 
 // Shared by every hittable prop: a health kept in the ZDO (starting at m_health), removal at zero.
@@ -21,23 +16,17 @@ public abstract class DamageableProp : MonoBehaviour
 
     public float m_health = 100f;
 
-    protected virtual void Awake() => s_props.Add(this);
-    protected virtual void OnDestroy() => s_props.Remove(this);
+    protected void Awake() => s_props.Add(this);
+    protected void OnDestroy() => s_props.Remove(this);
 
     public abstract void Damage(HitData hit);
 
-    protected ZDO GetZDO()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        return view && view.IsValid() ? view.GetZDO() : null;
-    }
-
-    public float GetHealth() => GetZDO()?.GetFloat(ZDOVars.s_health, m_health) ?? m_health;
+    public float GetHealth() => HostUtil.ZDOOf(this)?.GetFloat(ZDOVars.s_health, m_health) ?? m_health;
 
     // Lowers the health; false when it was already gone.
     protected bool TakeDamage(float damage)
     {
-        ZDO zdo = GetZDO();
+        ZDO zdo = HostUtil.ZDOOf(this);
         float health = GetHealth();
         if (zdo == null || health <= 0f) return false;
         health = System.Math.Max(0f, health - damage);

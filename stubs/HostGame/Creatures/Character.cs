@@ -15,39 +15,29 @@ public interface Interactable
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
-// One hit: who dealt it, where, and how much of each kind of damage.
+// One hit: who dealt it and how much of each kind of damage.
 public class HitData
 {
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_pierce;
 
         public void Modify(float multiplier)
         {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
-            m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier;
-            m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+            m_damage *= multiplier; m_blunt *= multiplier; m_pierce *= multiplier;
         }
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe +
-            m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_damage + m_blunt + m_pierce;
     }
 
     public DamageTypes m_damage;
     public ZDOID m_attacker;
-    public Vector3 m_point;
 
     public HitData() { }
     public HitData(float damage) { m_damage.m_damage = damage; }
 
     public HitData Clone() => (HitData)MemberwiseClone();
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-
-    public Character GetAttacker()
-    {
-        GameObject go = ZNetScene.instance ? ZNetScene.instance.FindInstance(m_attacker) : null;
-        return go ? go.GetComponent<Character>() : null;
-    }
 }
 
 public class Character : MonoBehaviour
@@ -66,25 +56,15 @@ public class Character : MonoBehaviour
     public bool m_boss;
     public float m_health = 10f;
     public GameObject m_ragdoll;
-    public EffectList m_deathEffects = new EffectList();
     public HitData m_lastHit;
-    protected ZNetView m_nview;
     protected bool m_dead;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        s_characters.Add(this);
-    }
+    protected void Awake() => s_characters.Add(this);
 
-    protected virtual void OnDestroy() => s_characters.Remove(this);
+    protected void OnDestroy() => s_characters.Remove(this);
 
-    public ZDO GetZDO()
-    {
-        if (!m_nview) m_nview = GetComponent<ZNetView>();
-        return m_nview && m_nview.IsValid() ? m_nview.GetZDO() : null;
-    }
+    public ZDO GetZDO() => HostUtil.ZDOOf(this);
 
     public ZDOID GetZDOID() => GetZDO()?.m_uid ?? ZDOID.None;
 
@@ -120,7 +100,6 @@ public class Character : MonoBehaviour
     {
         m_dead = true;
         GetZDO()?.Set(ZDOVars.s_dead, true);
-        m_deathEffects?.Create(transform.position, transform.rotation, transform);
         CharacterDrop drop = GetComponent<CharacterDrop>();
         var drops = drop ? drop.GenerateDropList() : new List<KeyValuePair<GameObject, int>>();
         if (m_ragdoll)
@@ -158,10 +137,9 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     public long m_playerID = 1;
-    public bool m_teleporting;
 
     public long GetPlayerID() => m_playerID;
-    public bool IsTeleporting() => m_teleporting;
+    public bool IsTeleporting() => false;
 
     public void Message(MessageHud.MessageType type, string msg) => MessageHud.instance?.ShowMessage(type, msg);
 
@@ -202,6 +180,32 @@ internal static class HostUtil
         if (!go) return;
         if (ZNetScene.instance && go.GetComponent<ZNetView>()) ZNetScene.instance.Destroy(go);
         else Object.Destroy(go);
+    }
+
+    internal static ZDO ZDOOf(Component c)
+    {
+        var view = c.GetComponent<ZNetView>();
+        return view && view.IsValid() ? view.GetZDO() : null;
+    }
+
+    // Live characters (but one) within the radius, then, with props on, the props within it.
+    internal static IEnumerable<Component> InRange(Vector3 center, float radius, Character except, bool props)
+    {
+        foreach (Character c in Character.s_characters.ToArray())
+            if (c && c != except && !c.IsDead() && Vector3.Distance(c.transform.position, center) <= radius) yield return c;
+        if (!props) yield break;
+        foreach (DamageableProp prop in DamageableProp.s_props.ToArray())
+            if (prop && Vector3.Distance(prop.transform.position, center) <= radius) yield return prop;
+    }
+
+    // Deals the damage to a character or prop, as from the owner; false for anything else (the ground).
+    internal static bool Hit(Component target, HitData.DamageTypes damage, Character owner)
+    {
+        var hit = new HitData { m_damage = damage, m_attacker = owner ? owner.GetZDOID() : ZDOID.None };
+        if (target is Character c) c.Damage(hit);
+        else if (target is DamageableProp prop) prop.Damage(hit);
+        else return false;
+        return true;
     }
 
     internal static double Now => ZNet.instance ? ZNet.instance.GetTimeSeconds() : Time.time;

@@ -1,5 +1,6 @@
 // Stand-in for the host game: attack areas, projectiles, ground strikes, effects and ground changes.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -11,18 +12,14 @@ public class Aoe : MonoBehaviour
     public float m_radius = 4f;
     public HitData.DamageTypes m_damage;
     protected Character m_owner;
-    protected ZNetView m_nview;
     private bool m_done;
 
+    // Nothing to set up; the plug-in patches it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void Awake() => m_nview = GetComponent<ZNetView>();
+    protected void Awake() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Setup(Character owner, float damageMultiplier = 1f)
-    {
-        m_owner = owner;
-        if (damageMultiplier != 1f) m_damage.Modify(damageMultiplier);
-    }
+    public void Setup(Character owner, float damageMultiplier = 1f) => m_owner = owner;
 
     private void Update()
     {
@@ -35,34 +32,19 @@ public class Aoe : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float dt)
     {
-        Vector3 center = transform.position;
-        foreach (Character c in Character.s_characters.ToArray())
-            if (c && c != m_owner && !c.IsDead() && Vector3.Distance(c.transform.position, center) <= m_radius)
-                OnHit(c, c.transform.position);
-        if (!m_hitProps) return;
-        foreach (DamageableProp prop in DamageableProp.s_props.ToArray())
-            if (prop && Vector3.Distance(prop.transform.position, center) <= m_radius)
-                OnHit(prop, prop.transform.position);
+        foreach (Component target in HostUtil.InRange(transform.position, m_radius, m_owner, m_hitProps))
+            OnHit(target, target.transform.position);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool OnHit(Component target, Vector3 hitPoint)
-    {
-        HitData hit = new HitData { m_damage = m_damage, m_point = hitPoint, m_attacker = m_owner ? m_owner.GetZDOID() : ZDOID.None };
-        if (target is Character c) c.Damage(hit);
-        else if (target is DamageableProp prop) prop.Damage(hit);
-        else return false;
-        return true;
-    }
+    public bool OnHit(Component target, Vector3 hitPoint) => HostUtil.Hit(target, m_damage, m_owner);
 }
 
-// Flies along its velocity; hits the first character or prop within 1 m, or the ground when its time runs out.
+// Flies along its velocity; hits the first character or prop within 1 m, or the ground after 4 s.
 public class Projectile : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
     public GameObject m_spawnOnHit;
-    public float m_ttl = 4f;
-    public float m_hitRadius = 1f;
     protected Character m_owner;
     private Vector3 m_vel;
     private float m_age;
@@ -80,13 +62,8 @@ public class Projectile : MonoBehaviour
         if (m_didHit) return;
         transform.position = transform.position + m_vel * Time.deltaTime;
         m_age += Time.deltaTime;
-        foreach (Character c in Character.s_characters.ToArray())
-            if (c && c != m_owner && !c.IsDead() && Vector3.Distance(c.transform.position, transform.position) <= m_hitRadius)
-            { OnHit(c, transform.position); return; }
-        foreach (DamageableProp prop in DamageableProp.s_props.ToArray())
-            if (prop && Vector3.Distance(prop.transform.position, transform.position) <= m_hitRadius)
-            { OnHit(prop, transform.position); return; }
-        if (m_age >= m_ttl) OnHit(null, transform.position);
+        Component target = HostUtil.InRange(transform.position, 1f, m_owner, true).FirstOrDefault();
+        if (target || m_age >= 4f) OnHit(target, transform.position);
     }
 
     // target null: the ground.
@@ -95,31 +72,28 @@ public class Projectile : MonoBehaviour
     {
         if (m_didHit) return;
         m_didHit = true;
-        HitData hit = new HitData { m_damage = m_damage, m_point = hitPoint, m_attacker = m_owner ? m_owner.GetZDOID() : ZDOID.None };
-        if (target is Character c) c.Damage(hit);
-        else if (target is DamageableProp prop) prop.Damage(hit);
+        HostUtil.Hit(target, m_damage, m_owner);
         SpawnOnHit(target ? target.gameObject : null, hitPoint);
         HostUtil.Remove(gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SpawnOnHit(GameObject go, Vector3 hitPoint)
-    {
-        if (!m_spawnOnHit) return;
-        GameObject spawned = Object.Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
-        foreach (Aoe aoe in spawned.GetComponentsInChildren<Aoe>()) aoe.Setup(m_owner);
-    }
+    public void SpawnOnHit(GameObject go, Vector3 hitPoint) => Attack.Spawn(m_spawnOnHit, hitPoint, m_owner);
 }
 
 public class Attack
 {
     // A strike that lands on the ground: places the prefab (a crater, an area) with the attacker as owner.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static GameObject SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character)
+    public static GameObject SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character) =>
+        Spawn(prefab, hitPoint, character);
+
+    // Places the prefab with its areas owned by the attacker.
+    internal static GameObject Spawn(GameObject prefab, Vector3 at, Character owner)
     {
         if (!prefab) return null;
-        GameObject go = Object.Instantiate(prefab, hitPoint, Quaternion.identity);
-        foreach (Aoe aoe in go.GetComponentsInChildren<Aoe>()) aoe.Setup(character);
+        GameObject go = Object.Instantiate(prefab, at, Quaternion.identity);
+        foreach (Aoe aoe in go.GetComponentsInChildren<Aoe>()) aoe.Setup(owner);
         return go;
     }
 }
@@ -129,7 +103,6 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
         public bool m_attach;
     }
 
@@ -142,7 +115,7 @@ public class EffectList
         var made = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs)
         {
-            if (!effect.m_enabled || !effect.m_prefab) continue;
+            if (!effect.m_prefab) continue;
             GameObject go = Object.Instantiate(effect.m_prefab, basePos, baseRot);
             if (effect.m_attach && baseParent) go.transform.SetParent(baseParent);
             made.Add(go);
@@ -156,21 +129,17 @@ public class Heightmap : MonoBehaviour
     [System.Flags]
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 
-    // Every change made to the ground, in order, for the host to show.
-    public static readonly List<(string source, Vector3 position, float radius)> s_groundChanges = new List<(string, Vector3, float)>();
-
-    public static void ChangeGround(string source, Vector3 position, float radius) => s_groundChanges.Add((source, position, radius));
+    // Where the ground was changed, in order, for the host to count.
+    public static readonly List<Vector3> s_groundChanges = new List<Vector3>();
 }
 
 // A one-off ground edit (a crater): changes the ground when it wakes, then goes.
 public class TerrainOp : MonoBehaviour
 {
-    public float m_radius = 2f;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void Awake()
     {
-        Heightmap.ChangeGround(gameObject.name, transform.position, m_radius);
+        Heightmap.s_groundChanges.Add(transform.position);
         HostUtil.Remove(gameObject);
     }
 }
@@ -178,16 +147,9 @@ public class TerrainOp : MonoBehaviour
 // A lasting ground edit: registers when it wakes, unless it was disabled first.
 public class TerrainModifier : MonoBehaviour
 {
-    public static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
-    public float m_levelRadius = 2f;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void Awake()
     {
-        if (!enabled) return;
-        s_instances.Add(this);
-        Heightmap.ChangeGround(gameObject.name, transform.position, m_levelRadius);
+        if (enabled) Heightmap.s_groundChanges.Add(transform.position);
     }
-
-    private void OnDestroy() => s_instances.Remove(this);
 }

@@ -8,7 +8,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
+        public enum ItemType { Material, Utility, Trophy }
 
         // What every item of one kind shares.
         public class SharedData
@@ -36,7 +36,7 @@ public class ItemDrop : MonoBehaviour
 
     public ItemData m_itemData = new ItemData();
 
-    protected virtual void Awake()
+    protected void Awake()
     {
         // A copied component shares the prefab's item: give this one its own, then load its saved state.
         m_itemData = m_itemData.Clone();
@@ -45,7 +45,7 @@ public class ItemDrop : MonoBehaviour
         s_instances.Add(this);
     }
 
-    protected virtual void OnDestroy() => s_instances.Remove(this);
+    protected void OnDestroy() => s_instances.Remove(this);
 
     // index < 0: the item of a ground object; other indexes would be inventory slots (unused here).
     public static void SaveToZDO(ItemData item, ZDO zdo, int index = -1)
@@ -70,19 +70,18 @@ public class CharacterDrop : MonoBehaviour
         public GameObject m_prefab;
         public int m_amountMin = 1;
         public int m_amountMax = 1;
-        public float m_chance = 1f;
     }
 
     public List<Drop> m_drops = new List<Drop>();
 
-    // Rolls each drop's chance and amount: (prefab, count) pairs.
+    // Rolls each drop's amount: (prefab, count) pairs.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         var list = new List<KeyValuePair<GameObject, int>>();
         foreach (Drop drop in m_drops)
         {
-            if (!drop.m_prefab || UnityEngine.Random.value > drop.m_chance) continue;
+            if (!drop.m_prefab) continue;
             int span = System.Math.Max(0, drop.m_amountMax - drop.m_amountMin);
             int amount = drop.m_amountMin + System.Math.Min(span, (int)(UnityEngine.Random.value * (span + 1)));
             if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
@@ -118,11 +117,11 @@ public class CharacterDrop : MonoBehaviour
 // The body a creature leaves; it drops what it holds when it goes.
 public class Ragdoll : MonoBehaviour
 {
-    public float m_ttl = 2f;
     private List<KeyValuePair<GameObject, int>> m_drops = new List<KeyValuePair<GameObject, int>>();
     private bool m_gone;
 
-    protected virtual void Awake() => Invoke("DestroyNow", m_ttl);
+    // It lasts two seconds.
+    protected void Awake() => Invoke("DestroyNow", 2f);
 
     public void Setup(List<KeyValuePair<GameObject, int>> drops) => m_drops = drops ?? new List<KeyValuePair<GameObject, int>>();
 
@@ -136,13 +135,10 @@ public class Ragdoll : MonoBehaviour
     }
 }
 
-// Summons copies of a prefab around its owner, one every m_spawnDelay seconds.
+// Summons two copies of a prefab on opposite sides of its owner, 2 m away, half a second apart.
 public class SpawnAbility : MonoBehaviour
 {
     public GameObject m_spawnPrefab;
-    public int m_spawnAmount = 2;
-    public float m_spawnDelay = 0.5f;
-    public float m_spawnRadius = 2f;
     protected Character m_owner;
 
     public void Setup(Character owner)
@@ -154,14 +150,12 @@ public class SpawnAbility : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator Spawn()
     {
-        for (int i = 0; i < m_spawnAmount; i++)
+        foreach (float side in new[] { 2f, -2f })
         {
             if (!m_spawnPrefab) yield break;
             Vector3 center = m_owner ? m_owner.transform.position : transform.position;
-            float angle = i * 2f * (float)System.Math.PI / System.Math.Max(1, m_spawnAmount);
-            Vector3 at = center + new Vector3((float)System.Math.Cos(angle) * m_spawnRadius, 0f, (float)System.Math.Sin(angle) * m_spawnRadius);
-            Object.Instantiate(m_spawnPrefab, at, Quaternion.identity);
-            yield return new WaitForSeconds(m_spawnDelay);
+            Object.Instantiate(m_spawnPrefab, center + new Vector3(side, 0f, 0f), Quaternion.identity);
+            yield return new WaitForSeconds(0.5f);
         }
     }
 }

@@ -4,25 +4,13 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
-    public enum AggravatedReason { Damage, Building, Theif }
+    public enum AggravatedReason { Damage }
 
     public bool m_aggravatable;
-    protected ZNetView m_nview;
-    protected Character m_character;
     protected bool m_alerted;
     protected GameObject m_follow;
 
-    protected virtual void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_character = GetComponent<Character>();
-    }
-
-    protected ZDO GetZDO()
-    {
-        if (!m_nview) m_nview = GetComponent<ZNetView>();
-        return m_nview && m_nview.IsValid() ? m_nview.GetZDO() : null;
-    }
+    protected ZDO GetZDO() => HostUtil.ZDOOf(this);
 
     public void SetHuntPlayer(bool hunt) => GetZDO()?.Set(ZDOVars.s_huntPlayer, hunt);
     public bool HuntPlayer() => GetZDO()?.GetBool(ZDOVars.s_huntPlayer, false) ?? false;
@@ -48,10 +36,10 @@ public class BaseAI : MonoBehaviour
     // Whether it attacks players: wild monsters do; Dvergr and animals only when aggravated or hunting.
     public bool IsHostile()
     {
-        if (!m_character) m_character = GetComponent<Character>();
-        if (!m_character || m_character.IsTamed()) return false;
-        bool peaceful = m_character.m_faction == Character.Faction.Dverger || m_character.m_faction == Character.Faction.AnimalsVeg ||
-            m_character.m_faction == Character.Faction.TrainingDummy || m_character.m_faction == Character.Faction.Players;
+        var character = GetComponent<Character>();
+        if (!character || character.IsTamed()) return false;
+        bool peaceful = character.m_faction is Character.Faction.Dverger or Character.Faction.AnimalsVeg or
+            Character.Faction.TrainingDummy or Character.Faction.Players;
         return !peaceful || IsAggravated() || HuntPlayer();
     }
 }
@@ -64,8 +52,7 @@ public class MonsterAI : BaseAI
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MakeTame()
     {
-        if (!m_character) m_character = GetComponent<Character>();
-        m_character.SetTamed(true);
+        GetComponent<Character>().SetTamed(true);
         SetAggravated(false, AggravatedReason.Damage);
         m_alerted = false;
     }
@@ -82,19 +69,21 @@ public class MonsterAI : BaseAI
     }
 }
 
-public class Tameable : MonoBehaviour, Interactable, Hoverable
+public class Tameable : MonoBehaviour
 {
+    // How long a meal keeps it fed.
+    private const double FedSeconds = 60.0;
+
     public bool m_startsTamed;
     public bool m_commandable = true;
     public float m_tamingTime = 30f;
-    public float m_fedDuration = 60f;
     public ItemDrop m_saddleItem;
     protected Character m_character;
     protected MonsterAI m_monsterAI;
     protected ZNetView m_nview;
     private double m_lastUpdate;
 
-    protected virtual void Awake()
+    protected void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
@@ -116,7 +105,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public bool IsHungry()
     {
         long fed = GetZDO()?.GetLong(ZDOVars.s_tameLastFeeding, 0L) ?? 0L;
-        return fed == 0L || HostUtil.Now * 1000.0 - fed > m_fedDuration * 1000f;
+        return fed == 0L || HostUtil.Now * 1000.0 - fed > FedSeconds * 1000.0;
     }
 
     public void OnConsumedItem(ItemDrop.ItemData item)
@@ -152,12 +141,10 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !m_character.IsTamed(0f)) return false;
-        if (alt && m_commandable) { Command(user); return true; }
+        if (alt && m_commandable) { m_nview.InvokeRPC(ZNetView.Everybody, "Command", user.GetZDOID()); return true; }
         (user as Player)?.Message(MessageHud.MessageType.Center, m_character.m_name + " is happy");
         return true;
     }
-
-    public void Command(Humanoid user) => m_nview.InvokeRPC(ZNetView.Everybody, "Command", user.GetZDOID());
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
@@ -197,21 +184,21 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         if (m_monsterAI && m_monsterAI.GetFollowTarget()) text += " following";
         return text;
     }
-
-    public string GetHoverName() => Localization.instance.Localize(m_character.m_name);
 }
 
 public class Procreation : MonoBehaviour
 {
+    // No birth while this many of its kind are within 10 m.
+    private const int MaxCreatures = 4;
+    private const float CheckRange = 10f;
+
     public GameObject m_offspring;
     public float m_updateInterval = 10f;
     public int m_requiredLovePoints = 3;
-    public int m_maxCreatures = 4;
-    public float m_totalCheckRange = 10f;
     protected Character m_character;
     protected ZNetView m_nview;
 
-    protected virtual void Awake()
+    protected void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
@@ -225,12 +212,12 @@ public class Procreation : MonoBehaviour
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || !m_offspring || !m_character || !m_character.IsTamed(0f)) return;
         int near = 0;
         foreach (Character c in Character.s_characters)
-            if (c && c.m_name == m_character.m_name && Vector3.Distance(c.transform.position, transform.position) <= m_totalCheckRange) near++;
-        if (near >= m_maxCreatures) return;
+            if (c && c.m_name == m_character.m_name && Vector3.Distance(c.transform.position, transform.position) <= CheckRange) near++;
+        if (near >= MaxCreatures) return;
         ZDO zdo = m_nview.GetZDO();
         int love = zdo.GetInt(ZDOVars.s_lovePoints, 0) + 1;
-        if (love < m_requiredLovePoints) { zdo.Set(ZDOVars.s_lovePoints, love, false); return; }
-        zdo.Set(ZDOVars.s_lovePoints, 0, false);
+        if (love < m_requiredLovePoints) { zdo.Set(ZDOVars.s_lovePoints, love); return; }
+        zdo.Set(ZDOVars.s_lovePoints, 0);
         zdo.Set(ZDOVars.s_pregnant, 0L);
         Instantiate(m_offspring, transform.position + new Vector3(1f, 0f, 1f), transform.rotation);
     }

@@ -2,46 +2,39 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    private readonly HashSet<string> m_globalKeys = new(StringComparer.OrdinalIgnoreCase);
+    // Kept in lower case, in order.
+    private readonly SortedSet<string> m_globalKeys = new(StringComparer.Ordinal);
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-    public List<string> GetGlobalKeys() => m_globalKeys.OrderBy(k => k, StringComparer.Ordinal).ToList();
+    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }
 
-// Replaces $tokens found in m_words; unknown tokens stay as they are.
+// Replaces the one token shown here, $KEY_Use (the use key).
 public class Localization
 {
     public static Localization instance { get; } = new();
-    public Dictionary<string, string> m_words = new() { ["KEY_Use"] = "E" };
 
-    public string Localize(string text) =>
-        text == null ? "" : Regex.Replace(text, @"\$(\w+)", m => m_words.TryGetValue(m.Groups[1].Value, out var word) ? word : m.Value);
+    public string Localize(string text) => (text ?? "").Replace("$KEY_Use", "E");
 }
 
-public class Game : MonoBehaviour
+public class Game
 {
-    public static Game instance;
     public static int m_worldLevel;
-
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 // Keeps the shown messages in m_log for the host to print and clear.
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft, Center }
 
     public static MessageHud instance = new();
     public readonly List<string> m_log = new();

@@ -1,12 +1,11 @@
 // Stand-in for the host game: ZDO (a networked object's record of typed values), its connection kinds and the well-known keys.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default, Solid }
 
     public ZDOID m_uid;
     private readonly Dictionary<int, object> m_values = new();
@@ -35,7 +34,6 @@ public class ZDO
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -62,8 +60,6 @@ public class ZDO
     public void Set(int key, float value) => m_values[key] = value;
     public void Set(int key, bool value) => m_values[key] = value ? 1 : 0;
     public void Set(int key, string value) => m_values[key] = value ?? "";
-    public void Set(int key, Vector3 value) => m_values[key] = value;
-    public void Set(int key, Quaternion value) => m_values[key] = value;
     public void Set(int key, byte[] value) => m_values[key] = value;
     public void Set(int key, ZDOID value) => m_values[key] = value;
 
@@ -72,8 +68,6 @@ public class ZDO
     public void Set(string key, float value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, bool value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, string value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, Vector3 value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, Quaternion value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, byte[] value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, ZDOID value) => Set(key.GetStableHashCode(), value);
 
@@ -82,8 +76,6 @@ public class ZDO
     public float GetFloat(int key, float defaultValue = 0f) => Get(key, defaultValue);
     public bool GetBool(int key, bool defaultValue = false) => Get(key, defaultValue ? 1 : 0) != 0;
     public string GetString(int key, string defaultValue = "") => Get(key, defaultValue);
-    public Vector3 GetVec3(int key, Vector3 defaultValue) => Get(key, defaultValue);
-    public Quaternion GetQuaternion(int key, Quaternion defaultValue) => Get(key, defaultValue);
     public byte[] GetByteArray(int key, byte[] defaultValue = null) => Get(key, defaultValue);
     public ZDOID GetZDOID(int key) => Get(key, ZDOID.None);
 
@@ -92,31 +84,35 @@ public class ZDO
     public float GetFloat(string key, float defaultValue = 0f) => GetFloat(key.GetStableHashCode(), defaultValue);
     public bool GetBool(string key, bool defaultValue = false) => GetBool(key.GetStableHashCode(), defaultValue);
     public string GetString(string key, string defaultValue = "") => GetString(key.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string key, Vector3 defaultValue) => GetVec3(key.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string key, Quaternion defaultValue) => GetQuaternion(key.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string key, byte[] defaultValue = null) => GetByteArray(key.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string key) => GetZDOID(key.GetStableHashCode());
 
-    // Everything but the id and the owner (those belong to the session); each value carries a type tag.
+    // The prefab, place, persistence, connection and values (not the id and the owner: those belong to the session);
+    // each value carries a type tag.
     public void Serialize(ZPackage pkg)
     {
-        pkg.Write(m_prefab); pkg.Write(m_position); pkg.Write(m_rotation);
-        pkg.Write(Persistent); pkg.Write((int)Type); pkg.Write(Distant);
+        pkg.Write(m_prefab); pkg.Write(m_position); pkg.Write(m_rotation); pkg.Write(Persistent);
         pkg.Write((int)m_connectionType); pkg.Write(m_connection);
         pkg.Write(m_values.Count);
         foreach (var pair in m_values)
         {
             pkg.Write(pair.Key);
-            pkg.Write(TypeTag(pair.Value));
-            pkg.WriteObject(pair.Value);
+            switch (pair.Value)
+            {
+                case int v: pkg.Write(0); pkg.Write(v); break;
+                case long v: pkg.Write(1); pkg.Write(v); break;
+                case float v: pkg.Write(2); pkg.Write(v); break;
+                case string v: pkg.Write(3); pkg.Write(v); break;
+                case byte[] v: pkg.Write(4); pkg.Write(v); break;
+                case ZDOID v: pkg.Write(5); pkg.Write(v); break;
+            }
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Deserialize(ZPackage pkg)
     {
-        m_prefab = pkg.ReadInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion();
-        Persistent = pkg.ReadBool(); Type = (ObjectType)pkg.ReadInt(); Distant = pkg.ReadBool();
+        m_prefab = pkg.ReadInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion(); Persistent = pkg.ReadBool();
         m_connectionType = (ZDOExtraData.ConnectionType)pkg.ReadInt(); m_connection = pkg.ReadZDOID();
         m_values.Clear();
         for (int i = 0, count = pkg.ReadInt(); i < count; i++)
@@ -124,23 +120,16 @@ public class ZDO
             int key = pkg.ReadInt();
             m_values[key] = pkg.ReadInt() switch
             {
-                0 => pkg.ReadInt(), 1 => pkg.ReadLong(), 2 => pkg.ReadSingle(), 3 => pkg.ReadString(),
-                4 => pkg.ReadVector3(), 5 => pkg.ReadQuaternion(), 6 => pkg.ReadByteArray(), 7 => pkg.ReadZDOID(),
-                int tag => throw new InvalidOperationException("Unknown ZDO value type " + tag)
+                0 => pkg.ReadInt(), 1 => pkg.ReadLong(), 2 => pkg.ReadSingle(), 3 => pkg.ReadString(), 4 => pkg.ReadByteArray(),
+                _ => pkg.ReadZDOID()
             };
         }
     }
-
-    private static int TypeTag(object value) => value switch
-    {
-        int => 0, long => 1, float => 2, string => 3, Vector3 => 4, Quaternion => 5, byte[] => 6, ZDOID => 7,
-        _ => throw new InvalidOperationException("Unsupported ZDO value " + value?.GetType())
-    };
 }
 
 public static class ZDOExtraData
 {
-    public enum ConnectionType { None, Portal, SyncTransform, Spawned }
+    public enum ConnectionType { None, Spawned }
 }
 
 // Well-known ZDO keys, each the stable hash of its name; the creatures part may add more in its own file.

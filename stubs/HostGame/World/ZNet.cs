@@ -22,7 +22,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
     public double GetTimeSeconds() => m_netTime;
-    public void SetNetTime(double seconds) => m_netTime = seconds;
 
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
@@ -79,7 +78,6 @@ public class ZNetPeer
     public long m_uid;
     public long m_playerID;
     public ZDOID m_characterID;
-    public string m_playerName = "";
     public bool m_server;
     public bool m_ready = true;
     public PeerSocket m_socket;
@@ -103,14 +101,12 @@ public class PeerSocket
 // The world's record of the players who have been in it; a piece's s_creatorIndex points into it.
 public class World
 {
-    public string m_name = "World";
     public List<PlayerHistoryEntry> m_playerHistory = new();
 }
 
 public class PlayerHistoryEntry
 {
     public PlayerHostId m_id;
-    public string m_name = "";
 }
 
 public readonly struct PlayerHostId

@@ -10,37 +10,23 @@ public class ZNetScene : MonoBehaviour
 
     // Registering a prefab means adding it here.
     public List<GameObject> m_prefabs = new();
-    private readonly Dictionary<int, GameObject> m_namedPrefabs = new();
-    private List<GameObject> m_indexedList;
-    private int m_indexedCount = -1;
     private readonly Dictionary<ZDO, ZNetView> m_instances = new();
     private readonly HashSet<ZDO> m_failed = new();
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    private void Index()
-    {
-        if (m_indexedList == m_prefabs && m_indexedCount == m_prefabs.Count) return;
-        m_namedPrefabs.Clear();
-        foreach (var prefab in m_prefabs)
-            if (prefab) m_namedPrefabs.TryAdd(GetPrefabHash(prefab), prefab);
-        m_indexedList = m_prefabs;
-        m_indexedCount = m_prefabs.Count;
-    }
-
-    public GameObject GetPrefab(int hash)
-    {
-        Index();
-        return m_namedPrefabs.TryGetValue(hash, out var prefab) && prefab ? prefab : null;
-    }
+    // The first registered prefab of that name.
+    public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p && GetPrefabHash(p) == hash);
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public int GetPrefabHash(GameObject prefab) => ZNetView.PrefabName(prefab.name).GetStableHashCode();
 
-    public GameObject FindInstance(ZDO zdo) =>
-        zdo != null && m_instances.TryGetValue(zdo, out var view) && view ? view.gameObject : null;
-    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
+    public GameObject FindInstance(ZDOID id)
+    {
+        var zdo = ZDOMan.instance?.GetZDO(id);
+        return zdo != null && m_instances.TryGetValue(zdo, out var view) && view ? view.gameObject : null;
+    }
 
     // Removes the object and its ZDO for good.
     public void Destroy(GameObject go)
@@ -91,10 +77,9 @@ public class ZNetScene : MonoBehaviour
             }
         }
         if (man == null) return;
-        Index();
         foreach (var zdo in man.m_objectsByID.Values.ToArray())
             if (zdo.IsValid() && !m_instances.ContainsKey(zdo) && !m_failed.Contains(zdo) &&
-                m_namedPrefabs.TryGetValue(zdo.GetPrefab(), out var prefab) && prefab && prefab.GetComponent<ZNetView>())
+                GetPrefab(zdo.GetPrefab()) is { } prefab && prefab.GetComponent<ZNetView>())
                 CreateObject(zdo, prefab);
     }
 

@@ -28,8 +28,6 @@ public class ZNetView : MonoBehaviour
             zdo = ZDOMan.instance.CreateNewZDO(transform.position, PrefabName(gameObject.name).GetStableHashCode());
             zdo.SetRotation(transform.rotation);
             zdo.Persistent = m_persistent;
-            zdo.Type = m_type;
-            zdo.Distant = m_distant;
         }
         Bind(zdo);
     }
@@ -55,25 +53,15 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public void ClaimOwnership()
-    {
-        if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
     private Dictionary<int, Action<long, object[]>> Functions => s_functions.GetOrCreateValue(this);
 
     public void Register(string name, Action<long> f) => Functions[name.GetStableHashCode()] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) =>
         Functions[name.GetStableHashCode()] = (s, a) => f(s, RpcArgs.Get<T>(a, 0));
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) =>
-        Functions[name.GetStableHashCode()] = (s, a) => f(s, RpcArgs.Get<T1>(a, 0), RpcArgs.Get<T2>(a, 1));
-    public void Unregister(string name) => Functions.Remove(name.GetStableHashCode());
 
     // Every copy of the object lives in this process, so any target reaches this view's handler.
     public void InvokeRPC(long target, string method, params object[] args)
     {
         if (Functions.TryGetValue(method.GetStableHashCode(), out var f)) f(ZDOMan.GetSessionID(), RpcArgs.Copy(args));
     }
-
-    public void InvokeRPC(string method, params object[] args) => InvokeRPC(Everybody, method, args);
 }

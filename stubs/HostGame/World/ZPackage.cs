@@ -24,12 +24,8 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int position) => m_stream.Position = position;
 
     public void Write(int value) => m_writer.Write(value);
-    public void Write(uint value) => m_writer.Write(value);
     public void Write(long value) => m_writer.Write(value);
     public void Write(float value) => m_writer.Write(value);
     public void Write(double value) => m_writer.Write(value);
@@ -40,31 +36,8 @@ public class ZPackage
     public void Write(Quaternion value)
     { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); m_writer.Write(value.w); }
     public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
-    public void Write(ZPackage value) => Write(value.GetArray());
-
-    // Writes one value of any type above, e.g. an RPC argument.
-    public void WriteObject(object value)
-    {
-        switch (value)
-        {
-            case int v: Write(v); break;
-            case uint v: Write(v); break;
-            case long v: Write(v); break;
-            case float v: Write(v); break;
-            case double v: Write(v); break;
-            case bool v: Write(v); break;
-            case string v: Write(v); break;
-            case ZDOID v: Write(v); break;
-            case Vector3 v: Write(v); break;
-            case Quaternion v: Write(v); break;
-            case byte[] v: Write(v); break;
-            case ZPackage v: Write(v); break;
-            default: throw new ArgumentException("Cannot write " + value?.GetType() + " to a package.");
-        }
-    }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
@@ -81,6 +54,4 @@ public class ZPackage
         if (data.Length != count) throw new EndOfStreamException();
         return data;
     }
-
-    public ZPackage ReadPackage() => new(ReadByteArray());
 }
