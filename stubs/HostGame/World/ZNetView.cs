@@ -27,7 +27,7 @@ public class ZNetView : MonoBehaviour
         {
             zdo = ZDOMan.instance.CreateNewZDO(transform.position, PrefabName(gameObject.name).GetStableHashCode());
             zdo.SetRotation(transform.rotation);
-            zdo.Persistent = m_persistent;
+            zdo.Persistent = m_persistent; zdo.Type = m_type; zdo.Distant = m_distant;
         }
         Bind(zdo);
     }
