@@ -541,7 +541,7 @@ internal sealed class ArenaServer
             if (piece is null || !Data.IsActivator(piece))
             {
                 string key = controller.GetString("arena.key");
-                SilentDestroy(controller); controllers.Remove(key); controllersByPiece.Remove(Data.PieceId(controller));
+                controllersByPiece.Remove(Data.PieceId(controller)); SilentDestroy(controller); controllers.Remove(key);
                 continue;
             }
             // The server claims each controller every tick so only it advances the countdown.
